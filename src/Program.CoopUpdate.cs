@@ -403,8 +403,8 @@ namespace CruiseUpdate {
         private readonly Label status; private readonly ProgressBar meter; private readonly Button close;
         public ProgressWindow() {
             Text = "环岛首航"; ClientSize = new Size(444, 166); StartPosition = FormStartPosition.CenterScreen;
-            FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; BackColor = System.Drawing.Color.FromArgb(23, 44, 50);
-            ForeColor = System.Drawing.Color.FromArgb(246, 236, 211); Font = new System.Drawing.Font("Microsoft YaHei UI", 10F);
+            FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; BackColor = Color.FromArgb(23, 44, 50);
+            ForeColor = Color.FromArgb(246, 236, 211); Font = new Font("Microsoft YaHei UI", 10F);
             status = new Label { Left = 23, Top = 24, Width = 397, Height = 47, Text = "正在准备启动游戏…" };
             meter = new ProgressBar { Left = 24, Top = 80, Width = 396, Height = 12, Style = ProgressBarStyle.Marquee };
             close = new Button { Text = "关闭", Left = 328, Top = 111, Width = 92, Height = 32, Visible = false };
@@ -419,7 +419,7 @@ namespace CruiseUpdate {
             BeginInvoke(new Action(delegate {
                 if (message.StartsWith("DOWNLOAD ", StringComparison.Ordinal)) {
                     int value = int.Parse(message.Substring("DOWNLOAD ".Length));
-                    status.Text = "正在下载更新 " + value.ToString(System.Globalization.CultureInfo.InvariantCulture) + "%";
+                    status.Text = "正在下载更新 " + value.ToString(CultureInfo.InvariantCulture) + "%";
                     meter.Style = ProgressBarStyle.Continuous; meter.Value = value; return;
                 }
                 meter.Style = ProgressBarStyle.Marquee;
