@@ -239,7 +239,7 @@ namespace CruiseUpdate {
     internal sealed class GameInstall {
         public const string Launcher = "CruiseLauncher.exe";
         private const string Player = "CruiseDemo.exe", PlayerData = "CruiseDemo_Data";
-        private const string StateFile = "current-version", PreviousFile = "previous-version", Marker = ".cruise-install";
+        private const string CurrentFile = "current-version", PreviousFile = "previous-version", Marker = ".cruise-install";
         private readonly string root, versions, staging;
 
         public GameInstall(string root) {
@@ -277,7 +277,7 @@ namespace CruiseUpdate {
         /// Falls back to the previous version when the current pointer is missing or names no
         /// usable build.
         /// </summary>
-        public string Current { get { return ReadVersion(StateFile) ?? ReadVersion(PreviousFile); } }
+        public string Current { get { return ReadVersion(CurrentFile) ?? ReadVersion(PreviousFile); } }
         private string ReadVersion(string name) {
             string path = Path.Combine(root, name);
             if (!File.Exists(path) || IsLink(path) || new FileInfo(path).Length > 32L) return null;
@@ -373,7 +373,7 @@ namespace CruiseUpdate {
         /// </summary>
         public void Activate(string version) {
             if (!ValidGame(VersionFolder(version))) throw new IOException("Incomplete installation.");
-            string current = Path.Combine(root, StateFile), previous = Path.Combine(root, PreviousFile);
+            string current = Path.Combine(root, CurrentFile), previous = Path.Combine(root, PreviousFile);
             string staged = Path.Combine(staging, "current-" + Guid.NewGuid().ToString("N"));
             try {
                 File.WriteAllText(staged, version, Encoding.ASCII);
